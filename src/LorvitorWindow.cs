@@ -179,7 +179,7 @@ internal sealed class LorvitorWindow : Form {
                 // Only absolute https links are handed to the shell. Anything else requested as a
                 // new window is dropped silently.
                 if (Uri.TryCreate(e.Uri, UriKind.Absolute, out external) && external.Scheme == Uri.UriSchemeHttps) {
-                    Process.Start(new ProcessStartInfo(external.AbsoluteUri) { UseShellExecute = true });
+                    OpenInBrowser(external.AbsoluteUri);
                 }
             };
             browser.CoreWebView2.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
@@ -214,7 +214,14 @@ internal sealed class LorvitorWindow : Form {
     }
 
     private void OpenDownloads() {
-        Process.Start(new ProcessStartInfo("https://lorvitor-rpg.example/oficial#downloads") { UseShellExecute = true });
+        OpenInBrowser("https://lorvitor-rpg.example/oficial#downloads");
+    }
+
+    // Mono's shell execute on Linux gives up before it reaches xdg-open, so there the address goes
+    // to xdg-open itself, quoted so that Mono's argument parsing keeps it whole.
+    private static void OpenInBrowser(string address) {
+        if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + address + "\"");
+        else Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
     }
 
     private async Task CheckUpdates() {
