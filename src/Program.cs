@@ -10,8 +10,8 @@ using Microsoft.Web.WebView2.WinForms;
 internal static class Program
 {
     internal const string ClientVersion = "0.32.0-beta.22";
-    internal static string StartUrl = "https://tabletop-app.example";
-    internal const string Home = "https://tabletop-app.example";
+    internal static string StartUrl = "https://lorvitor-rpg.example";
+    internal const string Home = "https://lorvitor-rpg.example";
     internal static string RuntimeDirectory;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

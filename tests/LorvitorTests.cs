@@ -13,7 +13,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
-// Each test starts its own Lorvitor window through Program.Main with --local.
+// Each test starts its own Lorvitor window through Program.Main, on the official start page.
 public sealed class WindowTests : IDisposable {
     readonly Lorvitor app = new Lorvitor();
 
@@ -22,7 +22,7 @@ public sealed class WindowTests : IDisposable {
     }
 
     [Fact]
-    public void StartExtractsTheRuntimeAndLoadsTheLocalStartPage() {
+    public void StartExtractsTheRuntimeAndLoadsTheStartPage() {
         string runtime = Path.Combine(Lorvitor.Data, "Lorvitor", "runtime-0.31.0-4314");
         foreach (string name in new[] { "WebView2Loader.dll", "LICENSE-WebView2.txt", "NOTICE-WebView2.txt" }) {
             Assert.True(File.Exists(Path.Combine(runtime, name)), name);
@@ -32,7 +32,7 @@ public sealed class WindowTests : IDisposable {
         Assert.True(Directory.Exists(Path.Combine(Lorvitor.Data, "Lorvitor", "profile")));
         Assert.Equal("Lorvitor RPG · Beta", app.On(() => app.Window.Text));
         Assert.Equal("Lorvitor", app.On(() => app.Window.MainMenuStrip.Items[0].Text));
-        Assert.Equal("http://127.0.0.1:4387", app.On(() => app.Core.Source));
+        Assert.Equal("https://lorvitor-rpg.example", app.On(() => app.Core.Source));
     }
 
     [Fact]
@@ -50,16 +50,6 @@ public sealed class WindowTests : IDisposable {
     }
 
     [Fact]
-    public void NavigationGuardLetsOnlyHttpsTheStartOriginAndAboutPagesThrough() {
-        foreach (string refused in new[] { "http://example.test/", "http://127.0.0.1:4388/", "file:///etc/passwd", "nao e endereco" }) {
-            Assert.Equal("http://127.0.0.1:4387", app.Navigate(refused));
-        }
-        foreach (string allowed in new[] { Lorvitor.Official, "about:blank", "http://127.0.0.1:4387/outra" }) {
-            Assert.Equal(allowed, app.Navigate(allowed));
-        }
-    }
-
-    [Fact]
     public void NewWindowRequestsGoOnlyAsHttpsToTheDesktopBrowser() {
         foreach (string address in new[] { "http://example.test/", "https://lorvitor-rpg.example/ajuda" }) {
             var e = Lorvitor.New<CoreWebView2NewWindowRequestedEventArgs>(address);
@@ -71,33 +61,32 @@ public sealed class WindowTests : IDisposable {
 
     [Fact]
     public void CameraAndMicrophoneAreAskedOnlyOnTheOfficialPage() {
-        Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.Camera, Lorvitor.Official, null));
-        app.Navigate(Lorvitor.Official);
         Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.UnknownPermission, Lorvitor.Official, null));
         Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.Camera, "https://lorvitor-rpg.example:8443/", null));
-        Assert.Equal(CoreWebView2PermissionState.Allow, app.Request(CoreWebView2PermissionKind.Camera, Lorvitor.Official, () => app.Answer(DialogResult.Yes)));
-        Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.Microphone, Lorvitor.Official, () => app.Answer(DialogResult.No)));
+        Assert.Equal(CoreWebView2PermissionState.Allow, app.Request(CoreWebView2PermissionKind.Camera, Lorvitor.Official, () => Lorvitor.Answer(DialogResult.Yes)));
+        Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.Microphone, Lorvitor.Official, () => Lorvitor.Answer(DialogResult.No)));
         Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.Camera, Lorvitor.Official, () => {
-            Lorvitor.Until(() => app.Box() != null);
+            Lorvitor.Until(() => Lorvitor.Box() != null);
             app.Navigate(Lorvitor.Official);
-            app.Answer(DialogResult.Yes);
+            Lorvitor.Answer(DialogResult.Yes);
         }));
+        app.Navigate("about:blank");
+        Assert.Equal(CoreWebView2PermissionState.Deny, app.Request(CoreWebView2PermissionKind.Camera, Lorvitor.Official, null));
     }
 
     [Fact]
     public void HiddenWindowLeavesTheOfficialPageAndShownAgainLoadsItBack() {
-        app.Navigate(Lorvitor.Official);
         app.On(() => { app.Window.Hide(); return 0; });
         Lorvitor.Until(() => app.On(() => app.Core.Source) == "about:blank");
         app.On(() => { app.Window.Show(); return 0; });
-        Lorvitor.Until(() => app.On(() => app.Core.Source) == Lorvitor.Official);
+        Lorvitor.Until(() => app.On(() => app.Core.Source) == "https://lorvitor-rpg.example");
     }
 
     [Fact]
     public void UpdateCheckComparesTheServedVersion() {
         Lorvitor.Server.Manifest = "{\"downloads\":{\"windows\":{\"nativeVersion\":\"0.32.0-beta.22\"}}}";
         Assert.StartsWith("O cliente Windows está atualizado.", app.Click("Verificar atualizações", DialogResult.OK));
-        foreach (string failing in new[] { Lorvitor.Server.Manifest + new string(' ', 65536), "{\"downloads\":{}}", null }) {
+        foreach (string failing in new[] { Lorvitor.Server.Manifest + new string(' ', 65536), "{\"downloads\":{}}", "{\"downloads\":{\"windows\":{\"nativeVersion\":\"" + new string('1', 41) + "\"}}}", null }) {
             Lorvitor.Server.Manifest = failing;
             Assert.StartsWith("Não foi possível conferir as atualizações agora.", app.Click("Verificar atualizações", DialogResult.OK));
         }
@@ -118,9 +107,50 @@ public sealed class WindowTests : IDisposable {
     }
 }
 
-public sealed class SelfTestTests {
+// Each test starts Lorvitor with --local, whose start page the test serves.
+public sealed class LocalStartTests : IDisposable {
+    readonly Lorvitor app = new Lorvitor("--local");
+
+    public void Dispose() {
+        app.Dispose();
+    }
+
     [Fact]
-    public void SelfTestPassesAndAModifiedRuntimeFileStopsIt() {
+    public void LocalStartsOnThisMachinesServer() {
+        Assert.Equal("http://127.0.0.1:4387", app.On(() => app.Core.Source));
+    }
+
+    [Fact]
+    public void NavigationGuardLetsOnlyHttpsTheStartOriginAndAboutPagesThrough() {
+        foreach (string refused in new[] { "http://example.test/", "http://127.0.0.1:4388/", "file:///etc/passwd", "nao e endereco" }) {
+            Assert.Equal("http://127.0.0.1:4387", app.Navigate(refused));
+        }
+        foreach (string allowed in new[] { Lorvitor.Official, "about:blank", "http://127.0.0.1:4387/outra" }) {
+            Assert.Equal(allowed, app.Navigate(allowed));
+        }
+    }
+}
+
+public sealed class RuntimeFileTests {
+    [Fact]
+    public void ModifiedRuntimeFileStopsTheStartNamingTheHomeAddress() {
+        string data = Lorvitor.Data + "-modified";
+        Directory.CreateDirectory(Path.Combine(data, "Lorvitor", "runtime-0.31.0-4314"));
+        File.WriteAllText(Path.Combine(data, "Lorvitor", "runtime-0.31.0-4314", "WebView2Loader.dll"), "x");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        string text;
+        try {
+            Lorvitor.Starts.Add(new string[0]);
+            text = Lorvitor.Answer(DialogResult.OK);
+        } finally {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Lorvitor.Data);
+        }
+        Assert.Contains("O componente local foi modificado: WebView2Loader.dll.", text);
+        Assert.EndsWith("Você também pode abrir: https://lorvitor-rpg.example", text);
+    }
+
+    [Fact]
+    public void SelfTestPassesAndFailsOnAModifiedRuntimeFile() {
         string data = Lorvitor.Data + "-self-test";
         Assert.Equal((0, "LORVITOR_SELF_TEST_OK | WebView2=1.0.4314.35\n", ""), SelfTest(data));
         File.AppendAllText(Path.Combine(data, "Lorvitor", "runtime-0.31.0-4314", "WebView2Loader.dll"), "x");
@@ -143,8 +173,8 @@ public sealed class SelfTestTests {
     }
 }
 
-// A Lorvitor window started through Program.Main with --local, as a user starts it, in a temporary
-// local app data folder, with the start page served by the test at --local's address. Members
+// A Lorvitor window started through Program.Main, as a user starts it, in a temporary local app
+// data folder, with the official site and --local's address served by the test. Members
 // that name WebView2 types live here, outside the test classes, because xunit reads the test
 // classes before Program has set up the loading of those assemblies.
 sealed class Lorvitor : IDisposable {
@@ -152,10 +182,11 @@ sealed class Lorvitor : IDisposable {
     internal const string Official = "https://lorvitor-rpg.example/mesa";
     static readonly string OpenedFile = Path.Combine(Data, "opened.txt");
     internal static readonly Server Server = new Server();
+    static readonly string DefaultStart = Program.StartUrl;
     internal readonly Form Window;
     // Mono's WinForms posts async continuations to the first UI thread of the process, so every
     // start runs on this one thread.
-    static readonly BlockingCollection<string[]> Starts = new BlockingCollection<string[]>();
+    internal static readonly BlockingCollection<string[]> Starts = new BlockingCollection<string[]>();
 
     static Lorvitor() {
         Directory.CreateDirectory(Data);
@@ -171,20 +202,29 @@ sealed class Lorvitor : IDisposable {
         ui.Start();
     }
 
-    internal Lorvitor() {
+    internal Lorvitor(params string[] args) {
         File.Delete(OpenedFile);
-        Starts.Add(new[] { "--local" });
+        Starts.Add(args);
         Until(() => Application.OpenForms.Count > 0);
         Window = Application.OpenForms[0];
-        Until(() => On(() => Browser?.CoreWebView2?.DocumentTitle) == "Mesa de teste");
+        try {
+            Until(() => On(() => Browser?.CoreWebView2?.DocumentTitle) == "Mesa de teste");
+        } catch (Exception) {
+            // xunit disposes no test class whose constructor failed, and the window would hold up
+            // the next start.
+            Dispose();
+            throw;
+        }
     }
 
     public void Dispose() {
         // A message box that a failed test left open would hold up the next start.
         Form box = Box();
-        if (box != null) On(() => { box.Close(); return 0; });
+        if (box != null) On(() => box.DialogResult = DialogResult.Cancel);
         On(() => { Window.Close(); return 0; });
         Until(() => Application.OpenForms.Count == 0);
+        // --local sets the start page for the rest of the process, as for the rest of a run.
+        Program.StartUrl = DefaultStart;
     }
 
     internal WebView2 Browser => (WebView2)Field("browser");
@@ -242,19 +282,19 @@ sealed class Lorvitor : IDisposable {
         return Answer(reply);
     }
 
-    internal Form Box() {
-        return Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Window);
+    internal static Form Box() {
+        return Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal);
     }
 
     // Waits for the open message box, answers it and gives its text.
-    internal string Answer(DialogResult reply) {
+    internal static string Answer(DialogResult reply) {
         Form box = null;
         Until(() => (box = Box()) != null);
-        return On(() => {
+        return (string)box.Invoke((Func<string>)(() => {
             string text = (string)typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic).GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             box.DialogResult = reply;
             return text;
-        });
+        }));
     }
 
     // Waits for the desktop's browser to be handed exactly this address.
@@ -277,7 +317,7 @@ sealed class OfficialSite : IWebRequestCreate {
     }
 }
 
-// Serves the start page at --local's address, and the update manifest, one request a connection.
+// Serves the start page and the update manifest at --local's address, one request a connection.
 sealed class Server {
     TcpListener listener;
     internal string Manifest;
