@@ -134,20 +134,20 @@ internal sealed class LorvitorWindow : Form {
     }
 
     private async Task InitializeAsync() {
-        CoreWebView2Environment.GetAvailableBrowserVersionString();
-        browser = new WebView2();
-        browser.Dock = DockStyle.Fill;
-        browser.DefaultBackgroundColor = Color.FromArgb(16, 21, 24);
-        Controls.Add(browser);
-        browser.BringToFront();
-        // The browser is added after the menu and brought to front, so the menu must be raised
-        // again to stay visible above it.
-        MainMenuStrip.BringToFront();
-
-        // The profile lives under local app data, for example %LOCALAPPDATA%\Lorvitor\profile, and is
-        // shared across runs.
-        string profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvitor", "profile");
         try {
+            CoreWebView2Environment.GetAvailableBrowserVersionString();
+            browser = new WebView2();
+            browser.Dock = DockStyle.Fill;
+            browser.DefaultBackgroundColor = Color.FromArgb(16, 21, 24);
+            Controls.Add(browser);
+            browser.BringToFront();
+            // The browser is added after the menu and brought to front, so the menu must be raised
+            // again to stay visible above it.
+            MainMenuStrip.BringToFront();
+
+            // The profile lives under local app data, for example %LOCALAPPDATA%\Lorvitor\profile, and is
+            // shared across runs.
+            string profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvitor", "profile");
             var environment = await CoreWebView2Environment.CreateAsync(null, profile);
             await browser.EnsureCoreWebView2Async(environment);
             browser.CoreWebView2.Settings.AreDevToolsEnabled = true;

@@ -150,6 +150,21 @@ public sealed class RuntimeFileTests {
     }
 
     [Fact]
+    public void MissingWebView2RuntimeShowsTheInstallMessageInFront() {
+        Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Lorvitor.Data);
+        Lorvitor.Starts.Add(new string[0]);
+        Lorvitor.Until(() => Application.OpenForms.Count > 0);
+        Form window = Application.OpenForms[0];
+        try {
+            Lorvitor.Until(() => ((string)window.Invoke((Func<string>)(() => window.Controls[0].Text))).StartsWith("O Lorvitor precisa do Microsoft Edge WebView2 Runtime."));
+        } finally {
+            Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null);
+            window.Invoke((Action)window.Close);
+            Lorvitor.Until(() => Application.OpenForms.Count == 0);
+        }
+    }
+
+    [Fact]
     public void SelfTestPassesAndFailsOnAModifiedRuntimeFile() {
         string data = Lorvitor.Data + "-self-test";
         Assert.Equal((0, "LORVITOR_SELF_TEST_OK | WebView2=1.0.4314.35\n", ""), SelfTest(data));

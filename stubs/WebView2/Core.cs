@@ -21,8 +21,12 @@ namespace Microsoft.Web.WebView2.Core {
     public class WebView2RuntimeNotFoundException : Exception { }
 
     public class CoreWebView2Environment {
-        // Reports this stand-in's own version, since no browser is installed to report one.
+        // Reports this stand-in's own version, since no browser is installed to report one. As the
+        // loader does, it looks first in the folder that WEBVIEW2_BROWSER_EXECUTABLE_FOLDER names,
+        // and a folder there without the browser means no runtime.
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder = null, object options = null) {
+            string folder = Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
+            if (folder != null && !File.Exists(Path.Combine(folder, "msedgewebview2.exe"))) throw new WebView2RuntimeNotFoundException();
             return typeof(CoreWebView2Environment).Assembly.GetName().Version.ToString();
         }
 
