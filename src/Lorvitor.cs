@@ -1,9 +1,4 @@
-using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
-using System.Collections.Concurrent;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 // ═══════════════════════════════════════════════════════════════
 // Download Manifest — version metadata per platform

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 internal static class Program
 {
