@@ -23,7 +23,7 @@ internal sealed class LorvitorWindow : Form {
     /// </summary>
     private bool IsOfficialOrigin(string value) {
         Uri result;
-        Uri expected = new Uri("https://lorvitor-rpg.example");
+        Uri expected = new Uri(Program.Home);
         return Uri.TryCreate(value, UriKind.Absolute, out result)
             && result.Scheme == Uri.UriSchemeHttps
             && result.Host == expected.Host
@@ -121,7 +121,7 @@ internal sealed class LorvitorWindow : Form {
         app.DropDownItems.Add("Verificar atualizações", null, async delegate { await CheckUpdates(); });
         app.DropDownItems.Add("Site e downloads", null, delegate { OpenDownloads(); });
         app.DropDownItems.Add("Sobre o Lorvitor", null, delegate {
-            MessageBox.Show(this, "Lorvitor RPG\nCliente Windows 0.32.0-beta.22\n\nA interface é atualizada online.\nSeu perfil permanece neste computador.", "Lorvitor RPG", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, "Lorvitor RPG\nCliente Windows " + Program.ClientVersion + "\n\nA interface é atualizada online.\nSeu perfil permanece neste computador.", "Lorvitor RPG", MessageBoxButtons.OK, MessageBoxIcon.Information);
         });
         menu.Items.Add(app);
         Controls.Add(menu);
@@ -152,7 +152,7 @@ internal sealed class LorvitorWindow : Form {
             await browser.EnsureCoreWebView2Async(environment);
             browser.CoreWebView2.Settings.AreDevToolsEnabled = true;
             browser.CoreWebView2.Settings.IsStatusBarEnabled = false;
-            browser.CoreWebView2.Settings.UserAgent += " LorvitorWindows/0.32.0-beta.22";
+            browser.CoreWebView2.Settings.UserAgent += " LorvitorWindows/" + Program.ClientVersion;
             browser.CoreWebView2.PermissionRequested += delegate(object sender, CoreWebView2PermissionRequestedEventArgs e) {
                 // Every request starts out denied and is never saved in the profile, so each early
                 // return below means Deny and the next request asks again.
@@ -209,7 +209,7 @@ internal sealed class LorvitorWindow : Form {
         } catch (WebView2RuntimeNotFoundException) {
             status.Text = "O Lorvitor precisa do Microsoft Edge WebView2 Runtime.\n\nInstale pelo site da Microsoft e abra novamente.\n\nhttps://developer.microsoft.com/microsoft-edge/webview2/";
         } catch (Exception ex) {
-            status.Text = "Não foi possível carregar o Lorvitor.\n\n" + ex.Message + "\n\nAcesse também: https://lorvitor-rpg.example";
+            status.Text = "Não foi possível carregar o Lorvitor.\n\n" + ex.Message + "\n\nAcesse também: " + Program.Home;
         }
     }
 
@@ -228,7 +228,7 @@ internal sealed class LorvitorWindow : Form {
         try {
             byte[] data;
             using (WebClient client = new WebClient()) {
-                client.Headers[HttpRequestHeader.UserAgent] = "LorvitorWindows/0.32.0-beta.22";
+                client.Headers[HttpRequestHeader.UserAgent] = "LorvitorWindows/" + Program.ClientVersion;
                 data = await client.DownloadDataTaskAsync("https://lorvitor-rpg.example/downloads/manifest.json");
             }
             // Responses over 64 KiB (65536 bytes) are rejected before parsing.
@@ -242,7 +242,7 @@ internal sealed class LorvitorWindow : Form {
             // error.
             if (string.IsNullOrEmpty(version) || version.Length > 40) throw new InvalidDataException();
             // Plain string equality: any other version, older or newer, triggers the update offer.
-            if (version == "0.32.0-beta.22") {
+            if (version == Program.ClientVersion) {
                 MessageBox.Show(this, "O cliente Windows está atualizado.\nVersão " + version + "\n\nA interface recebe as atualizações online.", "Lorvitor RPG", MessageBoxButtons.OK, MessageBoxIcon.Information);
             } else if (MessageBox.Show(this, "Há uma versão disponível: " + version + ".\n\nAbrir a página oficial para baixar a atualização?", "Atualização do Lorvitor", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) {
                 OpenDownloads();
