@@ -108,9 +108,9 @@ internal static class Program
             }
             // CreateNew throws if the file appeared after the existence check, rather than
             // truncating it.
-            using (FileStream output_stream = new FileStream(output, FileMode.CreateNew, FileAccess.Write))
+            using (FileStream outputStream = new FileStream(output, FileMode.CreateNew, FileAccess.Write))
             {
-                output_stream.Write(expected, 0, expected.Length);
+                outputStream.Write(expected, 0, expected.Length);
             }
         }
     }
